@@ -1,0 +1,7 @@
+namespace Zalrotor.Pos.Extension.NTree
+{
+	public class AuthResultDto
+	{
+		public string AccessToken { get; set; }
+	}
+}

@@ -1,0 +1,6 @@
+namespace Zalrotor.Pos.Extension.NTree
+{
+	public class CancelProductSaleBundleTransactionResponseDto
+	{
+	}
+}

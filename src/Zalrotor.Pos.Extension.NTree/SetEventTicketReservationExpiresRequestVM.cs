@@ -1,0 +1,9 @@
+using System;
+
+namespace Zalrotor.Pos.Extension.NTree
+{
+	public class SetEventTicketReservationExpiresRequestVM
+	{
+		public DateTime ExpiresDateTimeUtc { get; set; }
+	}
+}
