@@ -103,7 +103,7 @@ namespace Zalrotor.Pos.Extension.NTree
         {
             try
             {
-                if (PosTransaction.AnnulationTransactionId == null) return;
+                if (transaction.AnnulationTransactionId == null) return;
 
                 using (var tService = new TransactionService())
                 {
@@ -134,13 +134,13 @@ namespace Zalrotor.Pos.Extension.NTree
         {
             try
             {
-                if (PosTransaction != null && PosTransaction.TransactionArticles.Any(x => x.ExtJson != null))
+                if (transaction != null && transaction.TransactionArticles.Any(x => x.ExtJson != null))
                 {
                     var bundle = new ProductSaleBundleInfoRequestDto();
                     bundle.Buyer = new ProductSaleBundleBuyerInfoDto() { FirstName = "Zalrotor", LastName = "Zalrotor", Address = "Sample Street 1", City = "Sampletown", Zip = "1000", Country = "CH" };
                     bundle.Sales = new List<ProductSaleInfoDto>();
 
-                    foreach (var article in PosTransaction.TransactionArticles.Where(x => x.ExtJson != null))
+                    foreach (var article in transaction.TransactionArticles.Where(x => x.ExtJson != null))
                     {
                         var tReservation = NTreeTicketReservationHelper.GetTicketReservation(article);
                         if (tReservation != null)
