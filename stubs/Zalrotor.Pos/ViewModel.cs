@@ -103,7 +103,7 @@ namespace Zalrotor.Pos.ViewModel
             {
                 Console.WriteLine($"  {item.Title} {item.Description} (max {item.MaxQuantity}):");
                 int.TryParse(Console.ReadLine(), out var quantity);
-                item.SelectedQuantity = Math.Clamp(quantity, 0, Math.Max(0, Math.Min(item.MaxQuantity, maxTotal - total)));
+                item.SelectedQuantity = Math.Clamp(quantity, 0, Math.Min(item.MaxQuantity, maxTotal - total));
                 total += item.SelectedQuantity;
             }
             return items;

@@ -28,6 +28,7 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
         private readonly StringWriter _errors = new StringWriter();
         private readonly MainViewModel _viewModel = new MainViewModel();
         private ConnectNTreeCommand _command;
+        private readonly NTreeApiClient _api;
         private readonly string _tomorrow = DateTime.UtcNow.Date.AddDays(1).ToString("yyyyMMdd");
 
         public ConnectNTreeCommandTests()
@@ -37,6 +38,7 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
             ArticleService.Articles.Add(new Article { ArticleNumber = "NT_501", Title = "Adult", Price = 20m });
             ArticleService.Articles.Add(new Article { ArticleNumber = "NT_502", Title = "Child", Price = 10m });
             Connect("s3cret", _url);
+            _api = new NTreeApiClient(_url, "pos", "s3cret");
             Console.SetOut(_output);
             Console.SetError(_errors);
         }
@@ -97,11 +99,9 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
 
         private string SellTour() => Sell("1", _tomorrow, "101", "2", "1");
 
-        private NTreeApiClient Client(string secret = "s3cret") => new NTreeApiClient(_url, "pos", secret);
+        private int Available(int ticketId) => _api.Get<List<EventTicketInfoDto>>(Api + "EventTicket/events/101/tickets").Result.Single(t => t.Id == ticketId).WebshopAvailableTickets;
 
-        private int Available(int ticketId) => Client().Get<List<EventTicketInfoDto>>(Api + "EventTicket/events/101/tickets").Result.Single(t => t.Id == ticketId).WebshopAvailableTickets;
-
-        private void Expire(int reservationId) => Assert.True(Client().Patch($"{Api}EventTicket/reservations/{reservationId}/expires", new SetEventTicketReservationExpiresRequestVM { ExpiresDateTimeUtc = DateTime.UtcNow.AddMinutes(-1) }).Result);
+        private void Expire(int reservationId) => Assert.True(_api.Patch($"{Api}EventTicket/reservations/{reservationId}/expires", new SetEventTicketReservationExpiresRequestVM { ExpiresDateTimeUtc = DateTime.UtcNow.AddMinutes(-1) }).Result);
 
         private void ExtendReservations() => typeof(ConnectNTreeCommand).GetMethod("ExtendReservationsValidity", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(_command, new object[] { null });
 
@@ -175,7 +175,7 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
             ExtendReservations();
             Eventually(() => Available(1001) == 3);
 
-            Assert.True(await Client().Delete($"{Api}EventTicket/reservations/{reservationId}"));
+            Assert.True(await _api.Delete($"{Api}EventTicket/reservations/{reservationId}"));
             ExtendReservations();
             Eventually(() => _output.ToString().Contains($"reservation {reservationId} could not be extended"));
         }
@@ -228,14 +228,13 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
         [Fact]
         public async Task ApiClient_LogsInAgainAfterARestart_AndGivesUpWhenRefusedAgain()
         {
-            var client = Client();
-            Assert.Equal(2, (await client.Get<List<EventGroupInfoDto>>(Api + "EventTicket/groups")).Count);
+            Assert.Equal(2, (await _api.Get<List<EventGroupInfoDto>>(Api + "EventTicket/groups")).Count);
             _server.Kill();
             _server.WaitForExit();
             StartServer();
-            Assert.Equal(2, (await client.Get<List<EventGroupInfoDto>>(Api + "EventTicket/groups")).Count);
+            Assert.Equal(2, (await _api.Get<List<EventGroupInfoDto>>(Api + "EventTicket/groups")).Count);
 
-            var refused = Client("wrong");
+            var refused = new NTreeApiClient(_url, "pos", "wrong");
             Assert.Null(await refused.Get<List<EventGroupInfoDto>>(Api + "EventTicket/groups"));
             Assert.False(await refused.Delete(Api + "EventTicket/reservations/1"));
             Assert.Contains("DELETE " + Api + "EventTicket/reservations/1 returned Unauthorized", _errors.ToString());
