@@ -492,7 +492,7 @@ namespace Zalrotor.Pos.Extension.NTree
                     _viewModel.DisplayMessage(Strings.GenerateTickets);
 
                     var newReservation = await _client.Post<EventTicketReservationResponseDto, EventTicketResevationRequestDto>("/plugin/misc/webshop/api/EventTicket/reservations", reservation, true);
-                    var showReservationDetailsResponse = await _client.Get<EventTicketReservationInfoDto>($"/plugin/misc/webshop/api/EventTicket/reservations/{newReservation.Id}", true);
+                    var showReservationDetailsResponse = newReservation == null ? null : await _client.Get<EventTicketReservationInfoDto>($"/plugin/misc/webshop/api/EventTicket/reservations/{newReservation.Id}", true);
                     if (showReservationDetailsResponse != null)
                     {
                         if (showReservationDetailsResponse.ReservedTickets.Count() != requestedTickets.Sum(x => x.SelectedQuantity))
@@ -539,6 +539,7 @@ namespace Zalrotor.Pos.Extension.NTree
                     }
                     else
                     {
+                        _viewModel.DisplayMessage(null);
                         MessageBoxViewModel.Show(Strings.ConnectionFailed);
                         return;
                     }

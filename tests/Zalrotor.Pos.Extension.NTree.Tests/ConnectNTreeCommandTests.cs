@@ -59,10 +59,10 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
             return port;
         }
 
-        private void StartServer()
+        private void StartServer(bool ownData = false)
         {
             var dll = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Zalrotor.Pos.Extension.NTree.Tests"), Path.Combine("stubs", "NTreeServer")), "NTreeServer.dll");
-            _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {_url} --Logging:LogLevel:Default=Warning --data \"{Path.Combine(AppContext.BaseDirectory, "ntree.json")}\"") { RedirectStandardOutput = true });
+            _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {_url} --Logging:LogLevel:Default=Warning" + (ownData ? "" : $" --data \"{Path.Combine(AppContext.BaseDirectory, "ntree.json")}\"")) { RedirectStandardOutput = true });
             Eventually(() =>
             {
                 try
@@ -87,9 +87,24 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
             _command = new ConnectNTreeCommand(_viewModel);
         }
 
-        private string Answer(Action act, params string[] answers)
+        /// <summary>Gives the answers, and does beforeLast just before the last one is read.</summary>
+        private sealed class AnswerReader(string[] answers, Action beforeLast) : StringReader(string.Join(Environment.NewLine, answers) + Environment.NewLine)
         {
-            Console.SetIn(new StringReader(string.Join(Environment.NewLine, answers) + Environment.NewLine));
+            private int _left = answers.Length;
+
+            public override string ReadLine()
+            {
+                if (--_left == 0)
+                    beforeLast?.Invoke();
+                return base.ReadLine();
+            }
+        }
+
+        private string Answer(Action act, params string[] answers) => Answer(act, null, answers);
+
+        private string Answer(Action act, Action beforeLast, params string[] answers)
+        {
+            Console.SetIn(new AnswerReader(answers, beforeLast));
             var start = _output.GetStringBuilder().Length;
             act();
             return _output.ToString().Substring(start);
@@ -161,6 +176,15 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
             Sell();
 
             Assert.Contains("GetGroup", _errors.ToString());
+
+            // nTree comes back with other credentials while the cashier chooses the counts: the reservation is refused.
+            Connect("s3cret", _url);
+            Assert.Contains("connection to nTree failed", Answer(() => _command.Execute(null), () =>
+            {
+                _server.Kill();
+                _server.WaitForExit();
+                StartServer(ownData: true);
+            }, "1", _tomorrow, "101", "2", "1"));
             Assert.Empty(_viewModel.PosTransaction.TransactionArticles);
         }
 
