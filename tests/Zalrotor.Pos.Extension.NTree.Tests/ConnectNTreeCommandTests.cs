@@ -77,6 +77,13 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
             });
         }
 
+        private void RestartServer(bool ownData = false)
+        {
+            _server.Kill();
+            _server.WaitForExit();
+            StartServer(ownData);
+        }
+
         /// <summary>Creates the command as the POS does, with the NTree extension record behind another one.</summary>
         private void Connect(string secret, string url)
         {
@@ -179,12 +186,7 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
 
             // nTree comes back with other credentials while the cashier chooses the counts: the reservation is refused.
             Connect("s3cret", _url);
-            Assert.Contains("connection to nTree failed", Answer(() => _command.Execute(null), () =>
-            {
-                _server.Kill();
-                _server.WaitForExit();
-                StartServer(ownData: true);
-            }, "1", _tomorrow, "101", "2", "1"));
+            Assert.Contains("connection to nTree failed", Answer(() => _command.Execute(null), () => RestartServer(ownData: true), "1", _tomorrow, "101", "2", "1"));
             Assert.Empty(_viewModel.PosTransaction.TransactionArticles);
         }
 
@@ -253,9 +255,7 @@ namespace Zalrotor.Pos.Extension.NTree.Tests
         public async Task ApiClient_LogsInAgainAfterARestart_AndGivesUpWhenRefusedAgain()
         {
             Assert.Equal(2, (await _api.Get<List<EventGroupInfoDto>>(Api + "EventTicket/groups")).Count);
-            _server.Kill();
-            _server.WaitForExit();
-            StartServer();
+            RestartServer();
             Assert.Equal(2, (await _api.Get<List<EventGroupInfoDto>>(Api + "EventTicket/groups")).Count);
 
             var refused = new NTreeApiClient(_url, "pos", "wrong");
