@@ -272,7 +272,7 @@ namespace Zalrotor.Pos.Extension.NTree
                     {
                         Id = g.Id,
                         Title = g.Name,
-                        Description = g.Deescription,
+                        Description = g.Description,
                     }));
                     if (selectedId == null)
                     {

@@ -4,7 +4,7 @@ namespace Zalrotor.Pos.Extension.NTree
 	{
 		public int Id { get; set; }
 		public string Name { get; set; }
-		public string Deescription { get; set; }
+		public string Description { get; set; }
 		public int WebshopProductGroupIdentifier { get; set; }
 	}
 }

@@ -38,7 +38,7 @@ api.MapPost("Auth/login", (Login login) =>
 var secured = api.MapGroup("").AddEndpointFilter(async (context, next) =>
     tokens.ContainsKey(context.HttpContext.Request.Headers.Authorization.ToString().Replace("Bearer ", "")) ? await next(context) : Results.Unauthorized());
 
-secured.MapGet("EventTicket/groups", () => data.Groups.Select(g => new { g.Id, g.Name, g.Deescription, g.WebshopProductGroupIdentifier }));
+secured.MapGet("EventTicket/groups", () => data.Groups.Select(g => new { g.Id, g.Name, g.Description, g.WebshopProductGroupIdentifier }));
 
 secured.MapGet("EventTicket/events", (int? webshopProductGroupIdentifier, DateTime startDateTimeUtc, DateTime endDateTimeUtc) =>
 {
@@ -135,7 +135,7 @@ secured.MapPost("ProductSale/bundle/cancelled", (Cancel cancel) =>
 app.Run();
 
 record Shop(string ClientName, string ClientSecret, int WebshopId, List<Group> Groups);
-record Group(int Id, string Name, string Deescription, int WebshopProductGroupIdentifier, List<Event> Events);
+record Group(int Id, string Name, string Description, int WebshopProductGroupIdentifier, List<Event> Events);
 /// <summary>An event on the day that is Day days from today, from Begin to Finish (times of day, UTC).</summary>
 record Event(int Id, string Name, int Day, TimeSpan Begin, TimeSpan Finish, List<Ticket> Tickets)
 {
