@@ -7,9 +7,7 @@ namespace Zalrotor.Pos.Extension.NTree
 	{
 		public static NTreeTicketReservation GetTicketReservation(this PosTransactionArticle article)
 		{
-			var reservation = article.ExtJson?.FromJson<NTreeTicketReservation>("NTreeTicketReservation")
-				?? default(NTreeTicketReservation);
-			return reservation;
+			return article.ExtJson?.FromJson<NTreeTicketReservation>("NTreeTicketReservation");
 		}
 
 		public static void SetTicketReservation(this PosTransactionArticle article, NTreeTicketReservation reservation)
