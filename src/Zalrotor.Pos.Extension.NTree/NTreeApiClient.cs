@@ -31,11 +31,10 @@ namespace Zalrotor.Pos.Extension.NTree
 			{
 				Task.Run(() => this.RefreshToken()).Wait();
 			}
-			var client = HttpClientFactory.GetOrCreate(new HttpClientConfiguration{ BaseAddress = new Uri(this._url), AcceptApplicationJson = true }, httpClient =>
+			return HttpClientFactory.GetOrCreate(new HttpClientConfiguration{ BaseAddress = new Uri(this._url), AcceptApplicationJson = true }, httpClient =>
 			{
 				httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this._accessToken);
 			}, "NTreeApiClient_" + this._accessToken);
-			return client;
 		}
 
 		public async Task<TResponse> Post<TResponse, TRequest>(string resourceUri, TRequest request, bool autoRefreshToken = true)
@@ -95,14 +94,12 @@ namespace Zalrotor.Pos.Extension.NTree
 
         public async Task<bool> Patch<TRequest>(string resourceUri, TRequest payload, bool autoRefreshToken = true)
         {
-            var method = new HttpMethod("PATCH");
-			var request = new HttpRequestMessage(method, resourceUri)
+			var request = new HttpRequestMessage(HttpMethod.Patch, resourceUri)
 			{
 				Content = new StringContent(JsonConvert.SerializeObject(payload), System.Text.Encoding.UTF8, "application/json"),
 			};
 
-			HttpClient client = GetHttpClient();
-			var response = await client.SendAsync(request);
+			var response = await this.GetHttpClient().SendAsync(request);
             
             if (response.IsSuccessStatusCode)
             {
