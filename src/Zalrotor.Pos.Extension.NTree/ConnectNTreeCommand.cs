@@ -33,7 +33,7 @@ namespace Zalrotor.Pos.Extension.NTree
         {
             _viewModel.OnAfterTransactionExecuted += _viewModel_OnAfterTransactionExecuted;
             _viewModel.OnArticleRemove += _viewModel_OnArticleRemove;
-            _timer = new Timer(ExtendReservationsValidity, null, TimeSpan.FromMinutes(0), TimeSpan.FromMinutes(EXTEND_EXPIRY_POLL_MINUTES));
+            _timer = new Timer(ExtendReservationsValidity, null, TimeSpan.Zero, TimeSpan.FromMinutes(EXTEND_EXPIRY_POLL_MINUTES));
 
             LoadSettings();
         }
