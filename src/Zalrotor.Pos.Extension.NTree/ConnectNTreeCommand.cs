@@ -421,7 +421,7 @@ namespace Zalrotor.Pos.Extension.NTree
             }
             catch (Exception ex)
             {
-                log.LogError("GetGroup", ex);
+                log.LogError("GetGroupEvent", ex);
                 return null;
             }
             finally
@@ -548,7 +548,7 @@ namespace Zalrotor.Pos.Extension.NTree
             }
             catch (Exception ex)
             {
-                log.LogError("GetGroup", ex);
+                log.LogError("ReserveTickets", ex);
             }
             finally
             {
