@@ -525,12 +525,12 @@ namespace Zalrotor.Pos.Extension.NTree
                             var period = start.ToString("dd.MM.yy HH:mm");
                             if (end.HasValue)
                             {
-                                var ps = "HH:mm";
+                                var endFormat = "HH:mm";
                                 if (end.Value.Date != start.Date)
                                 {
-                                    ps = "dd.MM.yy HH:mm";
+                                    endFormat = "dd.MM.yy HH:mm";
                                 }
-                                period = period + "-" + end.Value.ToString(ps);
+                                period = period + "-" + end.Value.ToString(endFormat);
                             }
                             posArticle.SetTitle(posArticle.Title + " - " + groupEvent.Name + " " + period);
                             posArticle.IsReturned = true;
