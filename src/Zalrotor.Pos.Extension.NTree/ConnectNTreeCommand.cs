@@ -470,7 +470,7 @@ namespace Zalrotor.Pos.Extension.NTree
                         });
                     }
 
-                    var requestedTickets = MultiselectListViewModel.GetUserSelection($"{String.Format(Strings.SelectTickets, groupEvent.Name)}", multiItems, groupEvent.WebshopAvailableTickets);
+                    var requestedTickets = MultiselectListViewModel.GetUserSelection(string.Format(Strings.SelectTickets, groupEvent.Name), multiItems, groupEvent.WebshopAvailableTickets);
                     if (requestedTickets == null || !requestedTickets.Any(x => x.SelectedQuantity != 0))
                     {
                         return;
